@@ -49,7 +49,7 @@ namespace SolraVio.Connector
             }
 
             var entries = new List<Album>();
-            for (int i = 0; i < SearchInfo.Limit; i++)
+            for (int i = 0; i < SearchInfo.Limit && Albums.Count > 0; i++)
             {
                 entries.Add(Albums.Dequeue());
             }
@@ -86,7 +86,7 @@ namespace SolraVio.Connector
             var jsonObject = new JSONObject(response);
             var results = jsonObject.Get("results") as JSONArray;
 
-            for (int i = 0; i < results.Length; i++)
+            for (int i = (PageArtist - 2) * SearchInfo.Limit; i < results.Length; i++)
             {
                 var o1 = results.Get(i) as JSONObject;
                 Artist artist = new Artist();
@@ -97,7 +97,7 @@ namespace SolraVio.Connector
             }
 
             var entries = new List<Artist>();
-            for (int i = 0; i < SearchInfo.Limit; i++)
+            for (int i = 0; i < SearchInfo.Limit && Artists.Count > 0; i++)
             {
                 entries.Add(Artists.Dequeue());
             }
@@ -137,7 +137,7 @@ namespace SolraVio.Connector
                 }
             }
 
-            for (int i = 0; i < SearchInfo.Limit; i++)
+            for (int i = 0; i < SearchInfo.Limit && Tracks.Count > 0; i++)
             {
                 if (Callback != null)
                 {
@@ -201,7 +201,7 @@ namespace SolraVio.Connector
                     }
                     ++count;
                 }
-                if (count >= maxcount)
+                if (count >= maxcount || ss.Count == 0)
                 {
                     break;
                 }

@@ -9,8 +9,8 @@ using System.Net;
 using System.Threading;
 using SolraVio.Downloader.Logic.Search;
 using System.Text.RegularExpressions;
-using SimMetricsApi;
-using SimMetricsMetricUtilities;
+using SimMetrics.Net.API;
+using SimMetrics.Net.Metric;
 using SharpJSON;
 
 namespace SolraVio.Connector
@@ -48,7 +48,7 @@ namespace SolraVio.Connector
         /// </summary>
         private Regex _versionRegex = new Regex(@"\(.*(explicit|album|clean).*\)", RegexOptions.IgnoreCase);
 
-        private AbstractStringMetric _levensteinMetric = new SimMetricsMetricUtilities.Levenstein();
+        private AbstractStringMetric _levensteinMetric = new SimMetrics.Net.Metric.Levenstein();
 
         #endregion
 
@@ -506,7 +506,14 @@ namespace SolraVio.Connector
         {
             var url = GenerateRequest("method=album.getInfo&album=" + album.AlbumName + "&artist=" + album.RelatedArtist.ArtistName);
             var xdoc = XElement.Load(WebBrowser.Instance().GetPageStream(url));
-            album = InitAlbum(xdoc, null);
+            var info = InitAlbum(xdoc, null);
+            album.AlbumName = info.AlbumName;
+            album.RelatedArtist = info.RelatedArtist;
+            album.Url = info.Url;
+            album.PreviewUrl = info.PreviewUrl;
+            album.Id = info.Id;
+            album.Mbid = info.Mbid;
+            album.ReleaseDate = info.ReleaseDate;
         }
 
         #endregion

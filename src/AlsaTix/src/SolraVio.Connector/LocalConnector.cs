@@ -13,8 +13,8 @@ namespace SolraVio.Connector
 
     using global::SolraVio.Interface;
 
-    using SimMetricsApi;
-    using SimMetricsMetricUtilities;
+    using SimMetrics.Net.API;
+    using SimMetrics.Net.Metric;
 
     /// <summary>
     /// Connector to local machine.
