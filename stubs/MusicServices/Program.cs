@@ -43,6 +43,8 @@ namespace MusicServices
         public static HttpListener Start(int port, string cataloguePath)
         {
             Catalogue catalogue = Catalogue.Load(cataloguePath);
+            LastFmService lastFm = new LastFmService(catalogue);
+            ITunesService iTunes = new ITunesService(catalogue);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://+:" + port + "/");
             listener.Start();
@@ -59,7 +61,7 @@ namespace MusicServices
                     {
                         return;
                     }
-                    ThreadPool.QueueUserWorkItem(_ => Serve(catalogue, context));
+                    ThreadPool.QueueUserWorkItem(_ => Serve(lastFm, iTunes, context));
                 }
             }) { IsBackground = true }.Start();
             return listener;
@@ -68,13 +70,16 @@ namespace MusicServices
         /// <summary>
         /// Answer one request.
         /// </summary>
-        /// <param name="catalogue">
-        /// Catalogue.
+        /// <param name="lastFm">
+        /// The Last.fm service.
+        /// </param>
+        /// <param name="iTunes">
+        /// The iTunes service.
         /// </param>
         /// <param name="context">
         /// Request and response.
         /// </param>
-        private static void Serve(Catalogue catalogue, HttpListenerContext context)
+        private static void Serve(LastFmService lastFm, ITunesService iTunes, HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
             (int Status, string Type, string Body) answer;
@@ -83,10 +88,10 @@ namespace MusicServices
                 switch (request.Url.Host)
                 {
                     case "ws.audioscrobbler.com":
-                        answer = new LastFmService(catalogue).Answer(request.QueryString);
+                        answer = lastFm.Answer(request.QueryString);
                         break;
                     case "itunes.apple.com":
-                        answer = new ITunesService(catalogue).Answer(request.Url.AbsolutePath, request.QueryString);
+                        answer = iTunes.Answer(request.Url.AbsolutePath, request.QueryString);
                         break;
                     default:
                         answer = (404, "text/plain", "unknown host " + request.Url.Host);
