@@ -107,7 +107,7 @@ namespace MusicServices
             if (path.StartsWith("/track/id") && long.TryParse(path.Substring("/track/id".Length), out id) && _catalogue.ById.TryGetValue(id, out entry) && entry is CatalogueTrack)
             {
                 CatalogueTrack track = (CatalogueTrack)entry;
-                string similar = string.Concat(track.Similar(_catalogue).Select(s => "<div class=\"lockup-info\"><span class=\"name\"><a href=\"" + Site + "track/id" + s.Id + "\">" + WebUtility.HtmlEncode(s.Name) + "</a></span> " + WebUtility.HtmlEncode(s.Artist.Name) + "</div>\n"));
+                string similar = string.Concat(track.Similar(_catalogue).Select(s => "<div class=\"lockup-info\"><span class=\"name\"><a href=\"" + TrackUrl(s) + "\">" + WebUtility.HtmlEncode(s.Name) + "</a></span> " + WebUtility.HtmlEncode(s.Artist.Name) + "</div>\n"));
                 return (200, "text/html", "<html><head><title>" + WebUtility.HtmlEncode(track.Name) + "</title></head><body>\n<h1>" + WebUtility.HtmlEncode(track.Name) + "</h1>\n<h2>Listeners Also Bought</h2>\n" + similar + "</body></html>");
             }
             return (404, "text/plain", "not found: " + path);
@@ -120,6 +120,14 @@ namespace MusicServices
         {
             List<Dictionary<string, object>> list = results.ToList();
             return (200, "application/json", JsonSerializer.Serialize(new { resultCount = list.Count, results = list }));
+        }
+
+        /// <summary>
+        /// A track's page, which the pages of similar tracks link to.
+        /// </summary>
+        private static string TrackUrl(CatalogueTrack t)
+        {
+            return Site + "track/id" + t.Id;
         }
 
         /// <summary>
@@ -155,7 +163,7 @@ namespace MusicServices
             result["kind"] = "song";
             result["trackId"] = t.Id;
             result["trackName"] = t.Name;
-            result["trackViewUrl"] = Site + "track/id" + t.Id;
+            result["trackViewUrl"] = TrackUrl(t);
             result["trackTimeMillis"] = t.Duration * 1000;
             return result;
         }
