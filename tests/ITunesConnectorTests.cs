@@ -24,6 +24,10 @@ namespace SolraVio.Connector.Tests
 
             Assert.Equal(3, total);
             Assert.Equal(new[] { "Copper Owls/Timber Road/Timber Road/187", "Copper Owls/Timber Road/River Stones/203", "Copper Owls/Timber Road/Lantern Song/176" }, tracks.Select(Describe));
+
+            tracks = Tracks(Connector<ITunesConnector>("timber & tide"), out total);
+            Assert.Equal(1, total);
+            Assert.Equal("Salt & Cedar/Timber & Tide/Salt & Sea/251", Describe(tracks.Single()));
         }
 
         [Fact]
@@ -32,6 +36,7 @@ namespace SolraVio.Connector.Tests
             List<Album> albums = Entries<Album>(Connector<ITunesConnector>("nova lights").FindAlbums);
 
             Assert.Equal(new[] { "Nova Lights/Neon Harbor", "Nova Lights/Static Bloom" }, albums.Select(a => a.RelatedArtist.ArtistName + "/" + a.AlbumName));
+            Assert.Equal("Timber & Tide", Entries<Album>(Connector<ITunesConnector>("timber & tide").FindAlbums).Single().AlbumName);
         }
 
         [Fact]
@@ -85,6 +90,10 @@ namespace SolraVio.Connector.Tests
             connector.FindSimularTracks(track, 10, similar.Add);
 
             Assert.Equal(new[] { "Lantern Song", "River Stones", "Timber Road" }, similar.Select(t => t.TrackName).OrderBy(s => s));
+
+            // a track without similar tracks has no "Listeners Also Bought" part on its page
+            connector.FindSimularTracks(Tracks(Connector<ITunesConnector>("salt & sea"), out total).Single(), 10, similar.Add);
+            Assert.Equal(3, similar.Count);
         }
 
         [Fact]

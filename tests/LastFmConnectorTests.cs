@@ -55,6 +55,7 @@ namespace SolraVio.Connector.Tests
             List<Album> albums = Entries<Album>(r => Connector<LastFmConnector>("x").FindArtistAlbums(new Artist("Nova Lights"), r));
 
             Assert.Equal(new[] { "Nova Lights/Neon Harbor", "Nova Lights/Static Bloom" }, albums.Select(a => a.RelatedArtist.ArtistName + "/" + a.AlbumName));
+            Assert.Equal("Timber & Tide", Entries<Album>(r => Connector<LastFmConnector>("x").FindArtistAlbums(new Artist("Salt & Cedar"), r)).Single().AlbumName);
         }
 
         [Fact]
@@ -72,9 +73,11 @@ namespace SolraVio.Connector.Tests
         {
             Album single = new Album { AlbumName = "Static Bloom", RelatedArtist = new Artist("Nova Lights") };
             Album unknown = new Album { AlbumName = "Nowhere", RelatedArtist = new Artist("Nova Lights") };
+            Album ampersands = new Album { AlbumName = "Timber & Tide", RelatedArtist = new Artist("Salt & Cedar") };
 
             Assert.Equal("Nova Lights/Static Bloom/Bloom/312", Describe(Entries<Track>(r => Connector<LastFmConnector>("x").FindTracksInAlbum(single, r)).Single()));
             Assert.Empty(Entries<Track>(r => Connector<LastFmConnector>("x").FindTracksInAlbum(unknown, r)));
+            Assert.Equal("Salt & Cedar/Timber & Tide/Salt & Sea/251", Describe(Entries<Track>(r => Connector<LastFmConnector>("x").FindTracksInAlbum(ampersands, r)).Single()));
         }
 
         [Fact]
@@ -85,6 +88,7 @@ namespace SolraVio.Connector.Tests
 
             Assert.Equal(new[] { "Copper Owls/Timber Road/Timber Road/187", "Copper Owls/Timber Road/River Stones/203", "Copper Owls/Timber Road/Lantern Song/176" }, tracks.Select(Describe));
             Assert.All(tracks, t => Assert.Same(artist, t.RelatedArtist));
+            Assert.Equal("Salt & Sea", Entries<Track>(r => Connector<LastFmConnector>("x").FindArtistTracks(new Artist("Salt & Cedar"), r)).Single().TrackName);
         }
 
         [Fact]
@@ -95,6 +99,10 @@ namespace SolraVio.Connector.Tests
             Connector<LastFmConnector>("x").FindSimularTracks(track, 5, tracks.Add);
 
             Assert.Equal(new[] { "Copper Owls/Timber Road/Timber Road/187", "Copper Owls/Timber Road/River Stones/203" }, tracks.Select(Describe));
+
+            tracks.Clear();
+            Connector<LastFmConnector>("x").FindSimularTracks(new Track { TrackName = "Velvet & Chrome", RelatedArtist = new Artist("Marla Quinn") }, 1, tracks.Add);
+            Assert.Equal("Nova Lights/Neon Harbor/Harbor Lights/245", Describe(tracks.Single()));
         }
 
         [Fact]
@@ -106,6 +114,10 @@ namespace SolraVio.Connector.Tests
             Assert.Equal("Nova Lights", artist.ArtistName);
             Assert.Equal("https://www.last.fm/music/Nova%20Lights", artist.Url);
             Assert.EndsWith("/extralarge/1001.png", artist.PreviewUrl);
+
+            artist = new Artist("salt & cedar");
+            Connector<LastFmConnector>("x").GetArtistAdditionInfo(artist);
+            Assert.Equal("Salt & Cedar", artist.ArtistName);
         }
 
         [Fact]
@@ -118,6 +130,12 @@ namespace SolraVio.Connector.Tests
             Assert.Equal(new DateTime(2001, 4, 6), album.ReleaseDate);
             Assert.Equal("0c7e5a10-8b2f-4f6d-a1e3-5d6c7b8a9f02", album.Mbid);
             Assert.Equal("Nova Lights", album.RelatedArtist.ArtistName);
+
+            // an album without a release date
+            album = new Album { AlbumName = "timber & tide", RelatedArtist = new Artist("Salt & Cedar") };
+            Connector<LastFmConnector>("x").GetAlbumAdditionInfo(album);
+            Assert.Equal("Timber & Tide", album.AlbumName);
+            Assert.Equal(default(DateTime), album.ReleaseDate);
         }
 
         [Fact]

@@ -108,7 +108,7 @@ namespace MusicServices
             {
                 CatalogueTrack track = (CatalogueTrack)entry;
                 string similar = string.Concat(track.Similar(_catalogue).Select(s => "<div class=\"lockup-info\"><span class=\"name\"><a href=\"" + TrackUrl(s) + "\">" + WebUtility.HtmlEncode(s.Name) + "</a></span> " + WebUtility.HtmlEncode(s.Artist.Name) + "</div>\n"));
-                return (200, "text/html", "<html><head><title>" + WebUtility.HtmlEncode(track.Name) + "</title></head><body>\n<h1>" + WebUtility.HtmlEncode(track.Name) + "</h1>\n<h2>Listeners Also Bought</h2>\n" + similar + "</body></html>");
+                return (200, "text/html", "<html><head><title>" + WebUtility.HtmlEncode(track.Name) + "</title></head><body>\n<h1>" + WebUtility.HtmlEncode(track.Name) + "</h1>\n" + (similar.Length == 0 ? string.Empty : "<h2>Listeners Also Bought</h2>\n" + similar) + "</body></html>");
             }
             return (404, "text/plain", "not found: " + path);
         }

@@ -198,7 +198,7 @@ namespace MusicServices
                 new XElement("id", a.Id),
                 new XElement("mbid", a.Mbid),
                 new XElement("url", Url(a.Artist.Name, a.Name)),
-                new XElement("releasedate", "    " + a.Released.ToString("d MMM yyyy, HH:mm", System.Globalization.CultureInfo.InvariantCulture)),
+                new XElement("releasedate", "    " + (a.Released == default(DateTime) ? string.Empty : a.Released.ToString("d MMM yyyy, HH:mm", System.Globalization.CultureInfo.InvariantCulture))),
                 Images(a.Id),
                 new XElement("tracks", a.Tracks.Select(t => new XElement("track", new XElement("name", t.Name), new XElement("duration", t.Duration), new XElement("url", TrackUrl(t)), ArtistOf(t.Artist)))));
         }

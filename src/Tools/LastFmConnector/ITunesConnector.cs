@@ -31,7 +31,7 @@ namespace SolraVio.Connector
 
         public void FindAlbums(ConnectorResult result)
         {
-            string url = this.BaseUrl + "term=" + SearchInfo.Keyword + "&media=music&entity=album&limit=" + SearchInfo.Limit * (PageAlbum++);
+            string url = this.BaseUrl + "term=" + System.Net.WebUtility.UrlEncode(SearchInfo.Keyword) + "&media=music&entity=album&limit=" + SearchInfo.Limit * (PageAlbum++);
             url = NetOperation.ReplaceSpacePlus(url);
             var response = WebBrowser.Instance().GetPage(url);
 
@@ -79,7 +79,7 @@ namespace SolraVio.Connector
 
         public void FindArtists(ConnectorResult result)
         {
-            string url = this.BaseUrl + "term=" + SearchInfo.Keyword + "&media=music&entity=musicArtist&limit=" + SearchInfo.Limit * (PageArtist++);
+            string url = this.BaseUrl + "term=" + System.Net.WebUtility.UrlEncode(SearchInfo.Keyword) + "&media=music&entity=musicArtist&limit=" + SearchInfo.Limit * (PageArtist++);
             url = NetOperation.ReplaceSpacePlus(url);
             var response = WebBrowser.Instance().GetPage(url);
 
@@ -117,11 +117,11 @@ namespace SolraVio.Connector
             //the first search: just request total entry counts
             if (PageTrack == 1)
             {
-                url = BaseUrl + "term=" + SearchInfo.Keyword + "&media=music&entity=song&limit=200";
+                url = BaseUrl + "term=" + System.Net.WebUtility.UrlEncode(SearchInfo.Keyword) + "&media=music&entity=song&limit=200";
                 response = WebBrowser.Instance().GetPage(NetOperation.ReplaceSpacePlus(url));
                 this.ProcessTotalEntryCount(response, TotalEntryCountCallback);
             }
-            url = this.BaseUrl + "term=" + SearchInfo.Keyword + "&media=music&entity=song&limit=" + SearchInfo.Limit * (PageTrack++);
+            url = this.BaseUrl + "term=" + System.Net.WebUtility.UrlEncode(SearchInfo.Keyword) + "&media=music&entity=song&limit=" + SearchInfo.Limit * (PageTrack++);
             response = WebBrowser.Instance().GetPage(NetOperation.ReplaceSpacePlus(url));
 
             var jsonObject = new JSONObject(response);
@@ -215,7 +215,8 @@ namespace SolraVio.Connector
         {
             string resp = WebBrowser.Instance().GetPageITunes(t.Url);
 
-            MatchCollection mm = Regex.Matches(resp.Substring(resp.IndexOf("Listeners Also Bought")), "<div class=\"lockup-info\">.+?<a href=\".+?id(\\d+)\"", RegexOptions.Singleline);
+            int alsoBought = resp.IndexOf("Listeners Also Bought");
+            MatchCollection mm = Regex.Matches(alsoBought < 0 ? String.Empty : resp.Substring(alsoBought), "<div class=\"lockup-info\">.+?<a href=\".+?id(\\d+)\"", RegexOptions.Singleline);
             var ids = new List<String>();
             foreach (Match m in mm)
             {

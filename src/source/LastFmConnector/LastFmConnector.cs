@@ -258,7 +258,7 @@ namespace SolraVio.Connector
             }
             else 
             {
-                request = GenerateRequest("method=album.getInfo&album=" + album.AlbumName + "&artist=" + album.RelatedArtist.ArtistName);
+                request = GenerateRequest("method=album.getInfo&album=" + System.Uri.EscapeDataString(album.AlbumName) + "&artist=" + System.Uri.EscapeDataString(album.RelatedArtist.ArtistName));
             }
 
             request += "&format=json";
@@ -382,7 +382,7 @@ namespace SolraVio.Connector
             }
             else
             {
-                request = GenerateRequest("method=artist.gettopalbums&artist=" + artist.ArtistName);
+                request = GenerateRequest("method=artist.gettopalbums&artist=" + System.Uri.EscapeDataString(artist.ArtistName));
             }
 
             request += "&format=json";
@@ -464,7 +464,7 @@ namespace SolraVio.Connector
             }
             else
             {
-                request = GenerateRequest("method=artist.gettoptracks&artist=" + artist.ArtistName);
+                request = GenerateRequest("method=artist.gettoptracks&artist=" + System.Uri.EscapeDataString(artist.ArtistName));
             }
 
             var xdoc = XElement.Load(WebBrowser.Instance().GetPageStream(request));
@@ -487,7 +487,7 @@ namespace SolraVio.Connector
         public void FindSimularTracks(Track track, int maxcount, Action<Track> Callback)
         {
             TrackFoundCallback = Callback;
-            string url = GenerateRequest("method=track.getSimilar&track=" + track.TrackName + "&artist=" + track.RelatedArtist.ArtistName + "&limit=" + maxcount);
+            string url = GenerateRequest("method=track.getSimilar&track=" + System.Uri.EscapeDataString(track.TrackName) + "&artist=" + System.Uri.EscapeDataString(track.RelatedArtist.ArtistName) + "&limit=" + maxcount);
             var xdoc = XElement.Load(WebBrowser.Instance().GetPageStream(url));
             ProcessTracks(xdoc, TrackInit2);
 
@@ -495,7 +495,7 @@ namespace SolraVio.Connector
 
         public void GetArtistAdditionInfo(Artist artist)
         {
-            var url = GenerateRequest("method=artist.getInfo&artist=" + artist.ArtistName);
+            var url = GenerateRequest("method=artist.getInfo&artist=" + System.Uri.EscapeDataString(artist.ArtistName));
             var xdoc = XElement.Load(WebBrowser.Instance().GetPageStream(url));
             artist.ArtistName = xdoc.Descendants("name").First().Value;
             artist.Url = xdoc.Descendants("url").First().Value;
@@ -504,7 +504,7 @@ namespace SolraVio.Connector
 
         public void GetAlbumAdditionInfo(Album album)
         {
-            var url = GenerateRequest("method=album.getInfo&album=" + album.AlbumName + "&artist=" + album.RelatedArtist.ArtistName);
+            var url = GenerateRequest("method=album.getInfo&album=" + System.Uri.EscapeDataString(album.AlbumName) + "&artist=" + System.Uri.EscapeDataString(album.RelatedArtist.ArtistName));
             var xdoc = XElement.Load(WebBrowser.Instance().GetPageStream(url));
             var info = InitAlbum(xdoc, null);
             album.AlbumName = info.AlbumName;
@@ -943,9 +943,10 @@ namespace SolraVio.Connector
             };
 
             var dates = x.Descendants().Where(z => z.Name == "releasedate").Select(z => z).DefaultIfEmpty().ToList();
-            if (dates.First() != null)
+            DateTime releaseDate;
+            if (dates.First() != null && DateTime.TryParse(dates.First().Value, out releaseDate))
             {
-                a.ReleaseDate = DateTime.Parse(dates.First().Value);
+                a.ReleaseDate = releaseDate;
             }
             var artist = x.Descendants("artist").ToList();
             if (artist.Count() != 0)
