@@ -473,9 +473,6 @@ namespace SolraVio.Connector
 
             foreach (var track in xdoc.Descendants().Where(x => x.Name == "track"))
             {
-                var name = track.Descendants("artist").Descendants("name").First().Value;
-                var artistName = track.Descendants("name").First().Value;
-
                 Track t = CreateNewTrack(track);
                 t.RelatedArtist = artist;
                 tracks.Add(t);
@@ -489,7 +486,7 @@ namespace SolraVio.Connector
             TrackFoundCallback = Callback;
             string url = GenerateRequest("method=track.getSimilar&track=" + System.Uri.EscapeDataString(track.TrackName) + "&artist=" + System.Uri.EscapeDataString(track.RelatedArtist.ArtistName) + "&limit=" + maxcount);
             var xdoc = XElement.Load(WebBrowser.Instance().GetPageStream(url));
-            ProcessTracks(xdoc, TrackInit2);
+            ProcessTracks(xdoc, TrackInitFromNameElements);
 
         }
 
@@ -714,26 +711,26 @@ namespace SolraVio.Connector
         }
         #endregion
 
-        private static Track InitTrack(XElement a, string TrackName, string ArtistName)
+        private static Track InitTrack(XElement trackElement, string TrackName, string ArtistName)
         {
             string url = GenerateRequest("method=track.getinfo&track=" + System.Uri.EscapeDataString(TrackName) + "&artist=" + System.Uri.EscapeDataString(ArtistName));
             return (XElement.Load(WebBrowser.Instance().GetPageStream(url)).Descendants("track").Select(CreateNewTrack).First());
         }
 
-        private static string GenerateRequest(string p)
+        private static string GenerateRequest(string query)
         {
-            return BaseUrl + p + "&api_key=" + LastFmApiKeyStorage.GetKey();
+            return BaseUrl + query + "&api_key=" + LastFmApiKeyStorage.GetKey();
         }
 
         private delegate void TrackInitDelegate(XElement x, ref string ArtistName, ref string TrackName);
 
-        private void TrackInit1(XElement x, ref string ArtistName, ref string TrackName)
+        private void TrackInitFromArtistElement(XElement x, ref string ArtistName, ref string TrackName)
         {
             ArtistName = x.Descendants("artist").First().Value;
             TrackName = x.Descendants("name").First().Value;
         }
 
-        private void TrackInit2(XElement x, ref string ArtistName, ref string TrackName)
+        private void TrackInitFromNameElements(XElement x, ref string ArtistName, ref string TrackName)
         {
             ArtistName = x.Descendants("name").ElementAt(1).Value;
             TrackName = x.Descendants("name").ElementAt(0).Value;
@@ -942,7 +939,7 @@ namespace SolraVio.Connector
                 Mbid = x.Descendants("mbid").First().Value
             };
 
-            var dates = x.Descendants().Where(z => z.Name == "releasedate").Select(z => z).DefaultIfEmpty().ToList();
+            var dates = x.Descendants().Where(z => z.Name == "releasedate").DefaultIfEmpty().ToList();
             DateTime releaseDate;
             if (dates.First() != null && DateTime.TryParse(dates.First().Value, out releaseDate))
             {
