@@ -68,10 +68,10 @@ namespace SolraVio.Connector
             //we need to omit the first result which is name of artist
             for (int i = 0; i < results.Length; i++)
             {
-                var o1 = results.Get(i) as JSONObject;
-                if (o1.ContainsKey("collectionName"))
+                var item = results.Get(i) as JSONObject;
+                if (item.ContainsKey("collectionName"))
                 {
-                    albums.Add(InitAlbum(o1));
+                    albums.Add(InitAlbum(item));
                 }
             }
             result.Entries = albums;
@@ -88,11 +88,11 @@ namespace SolraVio.Connector
 
             for (int i = (PageArtist - 2) * SearchInfo.Limit; i < results.Length; i++)
             {
-                var o1 = results.Get(i) as JSONObject;
+                var item = results.Get(i) as JSONObject;
                 Artist artist = new Artist();
-                artist.Id = o1.Get("artistId").ToString();
-                artist.ArtistName = o1.Get("artistName") as String;
-                artist.Url = o1.Get("artistLinkUrl") as String;
+                artist.Id = item.Get("artistId").ToString();
+                artist.ArtistName = item.Get("artistName") as String;
+                artist.Url = item.Get("artistLinkUrl") as String;
                 Artists.Enqueue(artist);
             }
 
@@ -148,8 +148,8 @@ namespace SolraVio.Connector
 
         private void ProcessTotalEntryCount(string resp, Action<int> TotalEntryCountCallback)
         {
-            Match t = Regex.Match(resp, "\"resultCount\":(\\d+),", RegexOptions.Singleline);
-            TotalEntryCountCallback.Invoke(Convert.ToInt32(t.Groups[1].ToString()));
+            Match match = Regex.Match(resp, "\"resultCount\":(\\d+),", RegexOptions.Singleline);
+            TotalEntryCountCallback.Invoke(Convert.ToInt32(match.Groups[1].ToString()));
         }
 
         public void FindTracksInAlbum(Album album, ConnectorResult result)
@@ -163,21 +163,21 @@ namespace SolraVio.Connector
             //we need to omit the first result which is name of artist
             for (int i = 0; i < results.Length; i++)
             {
-                var o1 = results.Get(i) as JSONObject;
-                if (o1.ContainsKey("trackName"))
+                var item = results.Get(i) as JSONObject;
+                if (item.ContainsKey("trackName"))
                 {
-                    tracks.Add(InitTrack(o1));
+                    tracks.Add(InitTrack(item));
                 }
             }
             result.Entries = tracks;
         }
 
-        public void FindSimularTracks(Track tr, Int32 maxcount, Action<Track> Callback)
+        public void FindSimularTracks(Track track, Int32 maxcount, Action<Track> Callback)
         {
             var ids = new List<String>();
-            ids.AddRange(ExtractSimularIDFromPage(tr));
+            ids.AddRange(ExtractSimularIDFromPage(track));
             var count = 0;
-            var ss = new Queue<Track>();
+            var foundTracks = new Queue<Track>();
             while (true)
             {
                 while (count < ids.Count && count < maxcount)
@@ -190,23 +190,22 @@ namespace SolraVio.Connector
                     //we need to omit the first result which is name of artist
                     for (int i = 0; i < results.Length; i++)
                     {
-                        var o1 = results.Get(i) as JSONObject;
-                        if (o1.ContainsKey("trackName"))
+                        var item = results.Get(i) as JSONObject;
+                        if (item.ContainsKey("trackName"))
                         {
-                            Track ftrack = InitTrack(o1);
-                            ss.Enqueue(ftrack);
+                            Track ftrack = InitTrack(item);
+                            foundTracks.Enqueue(ftrack);
                             Callback.Invoke(ftrack);
                             break;
                         }
                     }
                     ++count;
                 }
-                if (count >= maxcount || ss.Count == 0)
+                if (count >= maxcount || foundTracks.Count == 0)
                 {
                     break;
                 }
-                var temp = ss.Dequeue();
-                ids.AddRange(ExtractSimularIDFromPage(temp));
+                ids.AddRange(ExtractSimularIDFromPage(foundTracks.Dequeue()));
                 ids = removeDuplicates(ids);
             }
         }
@@ -216,40 +215,40 @@ namespace SolraVio.Connector
             string resp = WebBrowser.Instance().GetPageITunes(t.Url);
 
             int alsoBought = resp.IndexOf("Listeners Also Bought");
-            MatchCollection mm = Regex.Matches(alsoBought < 0 ? String.Empty : resp.Substring(alsoBought), "<div class=\"lockup-info\">.+?<a href=\".+?id(\\d+)\"", RegexOptions.Singleline);
+            MatchCollection matches = Regex.Matches(alsoBought < 0 ? String.Empty : resp.Substring(alsoBought), "<div class=\"lockup-info\">.+?<a href=\".+?id(\\d+)\"", RegexOptions.Singleline);
             var ids = new List<String>();
-            foreach (Match m in mm)
+            foreach (Match m in matches)
             {
                 ids.Add(m.Groups[1].ToString());
             }
             return ids;
         }
 
-        private static Track InitTrack(JSONObject o1)
+        private static Track InitTrack(JSONObject item)
         {
-            Track track = new Track() { Duration = Convert.ToInt32(o1.Get("trackTimeMillis").ToString(),CultureInfo.InvariantCulture) / 1000 };
-            track.PreviewUrl = o1.Get("artworkUrl100") as String;
-            track.TrackName = o1.Get("trackName") as String;
-            track.Url = o1.Get("trackViewUrl") as String;
+            Track track = new Track() { Duration = Convert.ToInt32(item.Get("trackTimeMillis").ToString(),CultureInfo.InvariantCulture) / 1000 };
+            track.PreviewUrl = item.Get("artworkUrl100") as String;
+            track.TrackName = item.Get("trackName") as String;
+            track.Url = item.Get("trackViewUrl") as String;
             track.RelatedArtist = new Artist();
-            track.RelatedArtist.ArtistName = o1.Get("artistName") as String;
-            track.RelatedArtist.Id = o1.Get("artistId").ToString();
+            track.RelatedArtist.ArtistName = item.Get("artistName") as String;
+            track.RelatedArtist.Id = item.Get("artistId").ToString();
             track.RelatedAlbum = new Album();
-            track.RelatedAlbum.AlbumName = o1.Get("collectionName") as String;
-            track.RelatedAlbum.Id = o1.Get("collectionId").ToString();
+            track.RelatedAlbum.AlbumName = item.Get("collectionName") as String;
+            track.RelatedAlbum.Id = item.Get("collectionId").ToString();
             return track;
         }
 
-        private static Album InitAlbum(JSONObject o1)
+        private static Album InitAlbum(JSONObject item)
         {
             Album album= new Album();
-            album.AlbumName = o1.Get("collectionName") as String;
-            album.Id = o1.Get("collectionId").ToString();
-            album.PreviewUrl = o1.Get("artworkUrl100") as String;
-            album.Url = o1.Get("collectionViewUrl") as String;
+            album.AlbumName = item.Get("collectionName") as String;
+            album.Id = item.Get("collectionId").ToString();
+            album.PreviewUrl = item.Get("artworkUrl100") as String;
+            album.Url = item.Get("collectionViewUrl") as String;
             album.RelatedArtist = new Artist();
-            album.RelatedArtist.ArtistName = o1.Get("artistName") as String;
-            album.RelatedArtist.Id = o1.Get("artistId").ToString();
+            album.RelatedArtist.ArtistName = item.Get("artistName") as String;
+            album.RelatedArtist.Id = item.Get("artistId").ToString();
             return album;
         }
 
