@@ -148,7 +148,7 @@ namespace SolraVio.Connector
                                 Artist a = new Artist { ArtistName = artist };
                                 Track track = new Track
                                     {
-                                        Url = reader.GetString(0), RelatedArtist = a, RelatedAlbum = new Album { AlbumName = album, RelatedArtist = a}, TrackName = title, Duration = (int)(duration / 10000000)
+                                        Url = reader.GetString(0), RelatedArtist = a, RelatedAlbum = new Album { AlbumName = album, RelatedArtist = a}, TrackName = title, Duration = (int)(duration / TimeSpan.TicksPerSecond)
                                     };
 
                                 if (!_tracks.Exists(x => _levensteinMetric.GetSimilarity(x.TrackName, track.TrackName) > SimilarityTreshold && _levensteinMetric.GetSimilarity(x.RelatedArtist.ArtistName, track.RelatedArtist.ArtistName) > SimilarityTreshold && x.Duration == track.Duration))
@@ -272,7 +272,7 @@ namespace SolraVio.Connector
                                 Artist a = new Artist { ArtistName = artist };
                                 Track track = new Track
                                                   {
-                                                      Url = reader.GetString(0), RelatedArtist = a, RelatedAlbum = new Album{AlbumName=album,RelatedArtist =a},TrackName=title,Duration=(int)(duration / 10000000)
+                                                      Url = reader.GetString(0), RelatedArtist = a, RelatedAlbum = new Album{AlbumName=album,RelatedArtist =a},TrackName=title,Duration=(int)(duration / TimeSpan.TicksPerSecond)
                                                   };
                                 _tracks.Add(track);
                             }
@@ -452,7 +452,7 @@ namespace SolraVio.Connector
                                     RelatedArtist = a,
                                     RelatedAlbum = new Album { AlbumName = album, RelatedArtist = a },
                                     TrackName = title,
-                                    Duration = (int)(duration / 10000000)
+                                    Duration = (int)(duration / TimeSpan.TicksPerSecond)
                                 };
                                 _tracks.Add(track);
                             }
